@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Forms;
+
+namespace URadioServer.SDRSharp {
+    internal partial class ControlPanel : UserControl  {
+
+        Plugin plugin;
+
+        public ControlPanel(Plugin plugin) {
+            this.plugin = plugin;
+            InitializeComponent();
+        }
+
+        public void OnStatusChanged() {
+            if (this.InvokeRequired) {
+                if (this.IsHandleCreated) {
+                    try {
+                        this.Invoke(new MethodInvoker(OnStatusChanged));
+                    } catch {
+                    }
+                }
+            } else {
+                lblStatus.Text = plugin.StatusString;
+            }
+        }
+
+        public void ShowAssociateButton() {
+            btnAssociateNode.Visible = true;
+            lblStatus.Text = "Not associated";
+        }
+
+        void btnAssociateNode_Click(object sender, EventArgs e) {
+            new frmSetup().ShowDialog(this.ParentForm);
+        }
+    }
+}

@@ -18,6 +18,13 @@ namespace URadioServer.SDRSharp {
 		byte rmode = 0;
 		byte rfilter = 0;
 		byte rsquelch = 0;		
+
+		public Receiver(Plugin plugin, ISharpControl control, AudioHandler audiosource)
+		{
+			this.plugin = plugin;
+			this.control = control;
+			this.audiosource = audiosource;
+		}
 		
 		#region IReceiver Members
 		

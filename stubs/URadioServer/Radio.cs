@@ -10,7 +10,6 @@ namespace URadioServer.Radio
 
 	public enum ReceiverOptions { Squelch = 1, CWTone, FMStereo, Volume }
 
-	[Flags]
 	public enum ReceiverCapabilities { None = 0 }
 
 	public class AvailableModesChangedEventArgs : EventArgs { }

@@ -80,47 +80,41 @@ namespace URadioServer.SDRSharp.Tests
 		[Fact]
 		public void ServerStatusFollowsAndStopsOnClose()
 		{
-			Hub hub = new Hub();
-			Ui.PumpUntil(delegate { return hub.Status == "Connected to hub, online"; });
-			hub.Stop();
-			Assert.Equal("Not connected to hub, stopped", hub.Plugin.StatusString);
+			using (Hub hub = new Hub()) {
+				Ui.PumpUntil(delegate { return hub.Status == "Connected to hub, online"; });
+				hub.Plugin.Close();
+				Assert.Equal("Not connected to hub, stopped", hub.Status);
+			}
 		}
 
 		[Fact]
 		public void TuneLineSetsHostAndHandsBackModeAndFilter()
 		{
-			Hub hub = new Hub();
-			try {
+			using (Hub hub = new Hub()) {
 				Assert.Equal("tune Ok, frequency 7100000, mode 2, filter 180", hub.Send("tune 7100000 2 230"));
 				Assert.Equal(7100000, hub.Control.Frequency);
 				Assert.Equal(DetectorType.LSB, hub.Control.DetectorType);
 				Assert.Equal(180000, hub.Control.FilterBandwidth);
-			} finally {
-				hub.Stop();
 			}
 		}
 
 		[Fact]
 		public void OptionLinesSetHostOrFail()
 		{
-			Hub hub = new Hub();
-			try {
+			using (Hub hub = new Hub()) {
 				Assert.Equal("option Squelch Ok, value 128", hub.Send("option Squelch 128"));
 				Assert.True(hub.Control.SquelchEnabled);
 				Assert.Equal(50, hub.Control.SquelchThreshold);
 				Assert.Equal("option FMStereo Ok, value 1", hub.Send("option FMStereo 5"));
 				Assert.True(hub.Control.FmStereo);
 				Assert.Equal("option 9 Failed, value 1", hub.Send("option 9 1"));
-			} finally {
-				hub.Stop();
 			}
 		}
 
 		[Fact]
 		public void OpenPlaysAndRecordsAudioUntilClose()
 		{
-			Hub hub = new Hub();
-			try {
+			using (Hub hub = new Hub()) {
 				hub.Send("open");
 				Assert.True(hub.Control.IsPlaying);
 				Ui.PumpUntil(delegate { return !hub.Send("status").EndsWith("audio bytes 0"); });
@@ -131,22 +125,17 @@ namespace URadioServer.SDRSharp.Tests
 				Assert.Equal(0, pcm.Length % 1920);
 				Assert.Equal(32767, BitConverter.ToInt16(pcm, 2));
 				Assert.Equal(-32768, BitConverter.ToInt16(pcm, 50));
-			} finally {
-				hub.Stop();
 			}
 		}
 
 		[Fact]
 		public void ExitLineClosesTheApplication()
 		{
-			Hub hub = new Hub();
-			try {
+			using (Hub hub = new Hub()) {
 				CloseReason reason = CloseReason.None;
 				hub.Window.FormClosing += delegate(object sender, FormClosingEventArgs e) { reason = e.CloseReason; };
 				Assert.Equal("exit", hub.Send("exit"));
 				Assert.Equal(CloseReason.ApplicationExitCall, reason);
-			} finally {
-				hub.Stop();
 			}
 		}
 	}

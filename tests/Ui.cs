@@ -94,7 +94,7 @@ namespace URadioServer.SDRSharp.Tests
 			return Answers()[answered].Split('\n')[0].Trim();
 		}
 
-		public void Stop()
+		protected override void Dispose(bool disposing)
 		{
 			Plugin.Close();
 			lines.CompleteAdding();
@@ -102,6 +102,7 @@ namespace URadioServer.SDRSharp.Tests
 			Console.SetIn(oldIn);
 			Console.SetOut(oldOut);
 			File.Delete("URadioServer.cfg");
+			base.Dispose(disposing);
 		}
 	}
 }

@@ -150,13 +150,13 @@ namespace URadioServer.SDRSharp {
                 mode=rmode;
                 if (filter==0) filter=rfilter;
                 if (filter<10) filter=10;
-                if ((rmode==2)&&(filter>250)) filter=250;
-                if ((rmode==2)&&(filter==230)) filter=180;
+                if ((rmode==6)&&(filter>250)) filter=250;
+                if ((rmode==6)&&(filter==230)) filter=180;
                 if ((rmode==4)|| (rmode==5))
                 {
                     if (filter> 16) filter=15;
                 }
-                if ((rmode==1)||(rmode==3)||(rmode==6)||(rmode==7)||(rmode==8))
+                if ((rmode==1)||(rmode==2)||(rmode==3)||(rmode==7)||(rmode==8))
                 {
                     if (filter> 32) filter=32;
                 }

@@ -91,9 +91,9 @@ namespace URadioServer.SDRSharp.Tests
 		public void TuneLineSetsHostAndHandsBackModeAndFilter()
 		{
 			using (Hub hub = new Hub()) {
-				Assert.Equal("tune Ok, frequency 7100000, mode 2, filter 180", hub.Send("tune 7100000 2 230"));
+				Assert.Equal("tune Ok, frequency 7100000, mode 6, filter 180", hub.Send("tune 7100000 6 180"));
 				Assert.Equal(7100000, hub.Control.Frequency);
-				Assert.Equal(DetectorType.LSB, hub.Control.DetectorType);
+				Assert.Equal(DetectorType.WFM, hub.Control.DetectorType);
 				Assert.Equal(180000, hub.Control.FilterBandwidth);
 			}
 		}

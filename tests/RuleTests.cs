@@ -26,7 +26,7 @@ namespace URadioServer.SDRSharp.Tests
 		}
 
 		[Theory]
-		[InlineData(2, 255, 250)]
+		[InlineData(6, 255, 250)]
 		[InlineData(4, 50, 15)]
 		[InlineData(1, 50, 32)]
 		[InlineData(3, 5, 10)]

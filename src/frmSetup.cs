@@ -8,7 +8,7 @@ namespace URadioServer.SDRSharp
 {
 	public class frmSetup : Form
 	{
-		const string URL_GT_API = "http://www.draletor.com/api.php";
+		const string URL_GT_API = "https://www.draletor.com/api.php";
 
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.GroupBox grpLogin;

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using SDRSharp;
@@ -28,8 +30,10 @@ namespace URadioServer.SDRSharp.Tests
 		}
 
 		static int webApiPort;
+		static bool loginWentOverTls;
 
-		// logs in through the web API stand-in, reached as the proxy; hands back the message shown, if any
+		// logs in through the web API stand-in, reached as the proxy, whose own certificate alone is trusted here;
+		// hands back the message shown, if any
 		static string LogIn(frmSetup setup, string user, string password)
 		{
 			if (webApiPort == 0) {
@@ -41,6 +45,11 @@ namespace URadioServer.SDRSharp.Tests
 				webApi.IsBackground = true;
 				webApi.Start();
 				WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", webApiPort);
+				X509Certificate webApiCertificate = new X509Certificate("webapi.pfx", "");
+				ServicePointManager.ServerCertificateValidationCallback = delegate(object request, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) {
+					loginWentOverTls = true;
+					return certificate.GetCertHashString() == webApiCertificate.GetCertHashString();
+				};
 			}
 			setup.Show();
 			Ui.Find(setup, "txtLoginUsername").Text = user;
@@ -57,6 +66,7 @@ namespace URadioServer.SDRSharp.Tests
 			File.Delete("URadioServer.cfg");
 			using (frmSetup setup = new frmSetup()) {
 				Assert.Null(LogIn(setup, "alice", "secret"));
+				Assert.True(loginWentOverTls);
 				ListBox nodes = (ListBox)Ui.Find(setup, "lstNodes");
 				Assert.Equal(new string[] { "Alice's receiver, 40 m", "Alice's second receiver" }, new string[] { nodes.Items[0].ToString(), nodes.Items[1].ToString() });
 				nodes.SelectedIndex = 0;

@@ -1,11 +1,14 @@
 // Stand-in for the node web API that the setup dialog logs in to: answers its api.php?...&A=mynodes request on
-// 127.0.0.1, reached as an HTTP proxy. Usage: WebApi.exe PORT ACCOUNTS-FILE
+// 127.0.0.1, reached as an HTTP proxy; an https request (CONNECT) is answered over TLS with webapi.pfx, the
+// certificate that the build makes beside WebApi.exe. Usage: WebApi.exe PORT ACCOUNTS-FILE
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace WebApi
@@ -14,19 +17,35 @@ namespace WebApi
 	{
 		public static void Main(string[] args)
 		{
+			X509Certificate2 certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "webapi.pfx"), "");
 			TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
 			listener.Start();
 			while (true) {
 				using (TcpClient client = listener.AcceptTcpClient())
-				using (NetworkStream stream = client.GetStream()) {
+				try {
+					Stream stream = client.GetStream();
 					StreamReader reader = new StreamReader(stream);
-					string target = reader.ReadLine().Split(' ')[1];
+					string[] request = reader.ReadLine().Split(' ');
 					while (reader.ReadLine().Length > 0) { }
+					if (request[0] == "CONNECT") {
+						byte[] established = Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\n");
+						stream.Write(established, 0, established.Length);
+						SslStream tls = new SslStream(stream);
+						tls.AuthenticateAsServer(certificate);
+						stream = tls;
+						reader = new StreamReader(stream);
+						request = reader.ReadLine().Split(' ');
+						while (reader.ReadLine().Length > 0) { }
+					}
+					string target = request[1];
 					byte[] body = Encoding.UTF8.GetBytes(Answer(Query(target), File.ReadAllLines(args[1])));
 					byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: "
 						+ body.Length + "\r\nConnection: close\r\n\r\n");
 					stream.Write(head, 0, head.Length);
 					stream.Write(body, 0, body.Length);
+					stream.Close();
+				} catch (Exception e) {
+					Console.Error.WriteLine(e.Message);
 				}
 			}
 		}

@@ -24,9 +24,9 @@ namespace URadioServer.SDRSharp
 		unsafe void IRealProcessor.Process(float* buffer, int length)
 		{
 			float vol = volume*32767;
-			if ((bytesbuffer == null) || (bytesbuffer.Length != length*2))
-				bytesbuffer = new byte[length*2];
 			byte[] buf = bytesbuffer;
+			if ((buf == null) || (buf.Length != length*2))
+				bytesbuffer = buf = new byte[length*2];
 			for (int i=0; i<length; i++) {
 				short aSample = (short)Math.Min(Math.Max(buffer[i]*vol,-32768),32767);
 				buf[i*2] = (byte)(aSample);

@@ -30,7 +30,8 @@ namespace URadioServer.SDRSharp {
         }
 
         void btnAssociateNode_Click(object sender, EventArgs e) {
-            new frmSetup().ShowDialog(this.ParentForm);
+            using (frmSetup setup = new frmSetup())
+                setup.ShowDialog(this.ParentForm);
         }
     }
 }

@@ -243,8 +243,8 @@ namespace URadioServer.SDRSharp
 
 						if (e.Error != null) {
 							MessageBox.Show(this, "HTTP error: " + e.Error.Message);
-						} else if (s[0] != 'O') {
-							MessageBox.Show(this, "Server error: " + s.Substring(2));
+						} else if (s.Length == 0 || s[0] != 'O') {
+							MessageBox.Show(this, "Server error: " + s.Substring(Math.Min(2, s.Length)));
 						} else {
 							foreach (string sLine in s.Split('\n')) {
 								if (sLine == null || sLine.Length == 0 || sLine == "O") continue;

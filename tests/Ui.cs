@@ -69,6 +69,7 @@ namespace URadioServer.SDRSharp.Tests
 			Plugin.Initialize(Control);
 			Window.Controls.Add(Plugin.GuiControl);
 			Window.Show();
+			Ui.PumpUntil(delegate { return Answers().Length > 1; });
 		}
 
 		public string Status {

@@ -78,7 +78,8 @@ namespace URadioServer
 
 		void ReadHub()
 		{
-			for (string line; (line = Console.ReadLine()) != null; ) {
+			TextReader input = Console.In;
+			for (string line; (line = input.ReadLine()) != null; ) {
 				try {
 					Console.WriteLine("server: " + Hub(line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
 				} catch (Exception e) {

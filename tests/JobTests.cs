@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using SDRSharp;
 using SDRSharp.Radio;
+using URadioServer.Radio;
 using Xunit;
 
 namespace URadioServer.SDRSharp.Tests
@@ -131,7 +132,7 @@ namespace URadioServer.SDRSharp.Tests
 				Assert.StartsWith("status Ok, online True, squelch open True", hub.Send("status"));
 				hub.Send("close");
 				Assert.False(hub.Control.IsPlaying);
-				byte[] pcm = File.ReadAllBytes("URadioServer.raw");
+				byte[] pcm = File.ReadAllBytes(AudioRecorder.FileName);
 				Assert.Equal(0, pcm.Length % 1920);
 				Assert.Equal(32767, BitConverter.ToInt16(pcm, 2));
 				Assert.Equal(-32768, BitConverter.ToInt16(pcm, 50));

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using SDRSharp;
+using URadioServer.Radio;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -63,7 +64,7 @@ namespace URadioServer.SDRSharp.Tests
 		public Hub()
 		{
 			File.WriteAllText("URadioServer.cfg", "NodeID=5f0c-21%2Fa\r\n");
-			File.Delete("URadioServer.raw");
+			File.Delete(AudioRecorder.FileName);
 			Console.SetIn(this);
 			Console.SetOut(output);
 			Plugin.Initialize(Control);

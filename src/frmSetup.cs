@@ -210,8 +210,7 @@ namespace URadioServer.SDRSharp
 				hex.CopyTo(0, hashChars, i*2, 2);
 			}
 
-			System.DateTime now = System.DateTime.Now;
-			Int64 ticks = now.Ticks;
+			long ticks = DateTime.Now.Ticks;
 			byte[] randomBytes = new byte[4];
 			using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
 				rng.GetBytes(randomBytes);

@@ -247,11 +247,11 @@ namespace URadioServer.SDRSharp
 						} else {
 							foreach (string sLine in s.Split('\n')) {
 								if (sLine == null || sLine.Length == 0 || sLine == "O") continue;
-								string[] sID = sLine.Split(new char[]{' '}, 2);
-								if (sID.Length != 2) continue;
+								string[] sFields = sLine.Split(new char[]{' '}, 2);
+								if (sFields.Length != 2) continue;
 								ReceiverInfo ri;
-								ri.Guid = sID[0];
-								ri.Label = sID[1];
+								ri.Guid = sFields[0];
+								ri.Label = sFields[1];
 								lstNodes.Items.Add(ri);
 							}
 
